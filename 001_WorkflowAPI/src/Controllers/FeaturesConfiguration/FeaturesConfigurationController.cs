@@ -1,0 +1,123 @@
+using log4net;
+using System;
+using System.Net;
+using System.Net.Http;
+using System.Threading.Tasks;
+using System.Web;
+using System.Web.Http;
+using WorkflowAPI.ResponseHandler;
+using WorkflowAPI.ResponseHandler.Utilities;
+using FeaturesConfiguration;
+using System.Net.Http.Headers;
+
+namespace WorkflowAPI.Controllers.FeaturesConfiguration
+{
+    /** <remarks>API Controller Class</remarks>
+     * <version>DCS 2.0</version>
+     * <permission cref="System.Web.Http.ApiController">Public Class</permission>
+    */
+    [RoutePrefix("mowfapi/device/v1")]
+    public class FeaturesConfigurationController : ApiController
+    {
+        [Route("features/configuration")]
+        [HttpPost]
+        // POST: Save Features Configuration
+        public Task<IHttpActionResult> UploadFeaturesConfiguraiton([FromBody] DevicePayloadToDCSWithToken nfcDeviceAesPropertyForWrite)
+        {
+            MediaTypeHeaderValue contetType = Request.Content.Headers.ContentType;
+            // Both must be missing to reject here, so a request with a header but no body still
+            // goes on to be saved.
+            if (contetType == null && nfcDeviceAesPropertyForWrite == null)
+            {
+                MessageCode messageCodeRequest = new MessageCode();
+                StatusCode codeStatusRequest = messageCodeRequest.GetStatusCode("400", "Bad request", "Request not supported");
+                throw new HttpResponseException(Request.CreateResponse(HttpStatusCode.BadRequest, codeStatusRequest));
+            }
+            // When the body bound but Content-Type is absent, contetType is null here and this
+            // line throws. A media type with no slash also fails on the index.
+            string mediaType = contetType.MediaType.Split(new[] { '/' })[1];
+            bool checkFeaturesConfigurationMediaType = CheckFeaturesConfigurationMediaType(mediaType);
+            if (!checkFeaturesConfigurationMediaType)
+            {
+                MessageCode messageCode = new MessageCode();
+                StatusCode codeStatus = messageCode.GetStatusCode("415", "Unsupported Media Type", "Configuration not of the correct data format");
+                throw new HttpResponseException(Request.CreateResponse(HttpStatusCode.UnsupportedMediaType, codeStatus));
+            }
+
+            // Any stored configuration is removed first so that at most one exists after the save.
+            // The delete and create results are ignored, so the reply is 204 even if either fails.
+            bool existingFeaturesConfigurationAvailable = CheckFeaturesConfigurationAvailable();
+            if (existingFeaturesConfigurationAvailable)
+            {
+                bool updateStatus = new FeaturesConfigurations().DeleteFeaturesConfiguration();
+            }
+
+            bool featuresConfigurationStatus = new FeaturesConfigurations().CreateFeaturesConfiguration(nfcDeviceAesPropertyForWrite);
+
+            return Task.FromResult<IHttpActionResult>(StatusCode(HttpStatusCode.NoContent));
+        }
+
+        // Check Features Configration MediaType
+        // <returns>Response status</returns>
+        private bool CheckFeaturesConfigurationMediaType(string contetType)
+        {
+            bool featuresConfigurationStatus = true;
+            // Only the subtype is compared, and case-sensitively, so "application/json" passes but
+            // "JSON" or "application/merge-patch+json" is refused with 415.
+            if (contetType != "json")
+            {
+                featuresConfigurationStatus = false;
+            }
+            return featuresConfigurationStatus;
+        }
+
+        // Check is there any existing Features configuration available
+        // <returns>Response status</returns>
+        private bool CheckFeaturesConfigurationAvailable()
+        {
+            bool isConfigAvailable = false;
+            DevicePayloadToDCSWithToken storedFeaturesConfigurtionKeys = new FeaturesConfigurations().GetFeaturesConfiguration();
+            if (storedFeaturesConfigurtionKeys != null)
+            {
+                isConfigAvailable = true;
+            }
+            return isConfigAvailable;
+        }
+        // DELETE: Delete Features Configuration
+        [Route("features/configuration")]
+        [HttpDelete]
+        public IHttpActionResult DeleteFeaturesConfiguration()
+        {
+            DevicePayloadToDCSWithToken losDCSConfig = new FeaturesConfigurations().GetFeaturesConfiguration();
+            // A stored object whose four identifying fields are all empty counts as no
+            // configuration. The status body built below is not sent, and the client only sees a
+            // bare 304.
+            if (losDCSConfig == null || (losDCSConfig != null && string.IsNullOrEmpty(losDCSConfig.device12nc) && string.IsNullOrEmpty(losDCSConfig.deviceName) && string.IsNullOrEmpty(losDCSConfig.deviceSwVersion) && string.IsNullOrEmpty(losDCSConfig.iv)))
+            {
+                MessageCode messageCode = new MessageCode();
+                StatusCode codeStatus = messageCode.GetStatusCode("304", "Not modified", "No active features configuration available");
+                return StatusCode(HttpStatusCode.NotModified);
+            }
+            bool status = new FeaturesConfigurations().DeleteFeaturesConfiguration();
+            return StatusCode(HttpStatusCode.NoContent);
+        }
+
+        /// <summary>
+        /// These share the v1 prefix and catch near-miss paths under it, returning the same 400 as
+        /// the filter controller.
+        /// </summary>
+        [Route("configuration")]
+        [Route("configuratio")]
+        [Route("config")]
+        [Route("features/config")]
+        [Route("features/configuratio")]
+        [HttpPost]
+        [HttpDelete]
+        public IHttpActionResult FeaturesConfiguraitonFilter()
+        {
+            MessageCode messageCode = new MessageCode();
+            StatusCode statusCode = messageCode.GetStatusCode("400", "Bad request", "Request not supported");
+            return Content(HttpStatusCode.BadRequest, statusCode);
+        }
+    }
+}

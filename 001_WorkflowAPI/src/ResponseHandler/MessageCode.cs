@@ -1,0 +1,78 @@
+using FeaturesConfiguration;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using WorkflowAPI.ResponseHandler.Utilities;
+
+namespace WorkflowAPI.ResponseHandler
+{
+    public class MessageCode
+    {
+
+        public StatusCode GetStatusCode(String status, String message, String description)
+        {
+            return new StatusCode { status = status, message= message, description= description };
+        }
+
+        public StatusCodeMBAll GetStatusCodeMBAll(String status, String message, String description, IEnumerable<IMemoryBankAll> memorybankIds)
+        {
+            return new StatusCodeMBAll { status = status, message = message, description = description, memorybankIds = memorybankIds!=null? memorybankIds.OfType<MemoryBankAll>().ToList():null };
+        }
+
+        public StatusCodeError GetStatusCodeDetails(String status, String message, String description, IEnumerable<IDevice> devices)
+        {
+            return new StatusCodeError { status = status, message = message, description = description,details = devices };
+        }
+
+        public StatusCodeAllDevicesFeaturesConfig GetStatusCodeAllDevices(string status, string message, string description, IEnumerable<IDevice> deviceList, DevicePayloadToDCSWithToken nfcDevicesFeaturesConfig)
+        {
+            List<IDevicesFeaturesConfig> devicesLists = new List<IDevicesFeaturesConfig>();
+            if (deviceList != null && deviceList.Count() > 0)
+            {
+                foreach (IDevice device in deviceList)
+                {
+                    var tempList = new DevicesFeaturesConfig();
+                    tempList.deviceNfcId = device.deviceNfcId;
+                    tempList.deviceDaliId = device.deviceDaliId;
+                    tempList.deviceMetadata = device.deviceMetadata;
+                    tempList.featuresConfiguration = nfcDevicesFeaturesConfig.featuresConfiguration;
+                    devicesLists.Add(tempList);
+                }
+            }
+            return new StatusCodeAllDevicesFeaturesConfig { status = status, message = message, description = description, details = devicesLists };
+        }
+
+        public StatusCodeAllDevices GetStatusCodeAllDevices(string status, string message, string description, IEnumerable<IDevice> deviceList)
+        {
+            List<IDevices> devicesLists = new List<IDevices>();
+            if (deviceList != null && deviceList.Count() > 0)
+            {
+                foreach (IDevice device in deviceList)
+                {
+                    var tempList = new Devices();
+                    tempList.deviceNfcId = device.deviceNfcId;
+                    tempList.deviceDaliId = device.deviceDaliId;
+                    tempList.deviceMetadata = device.deviceMetadata;
+                    devicesLists.Add(tempList);
+                }
+            }
+            return new StatusCodeAllDevices { status = status, message = message, description = description, details = devicesLists };
+        }
+
+        public StatusCodeDeviceIds GetDeviceIds(string status, string message, string description,  IEnumerable<IDevice> deviceIds)
+        {
+            List<IDeviceIds> devicesLists = new List<IDeviceIds>();
+            if (deviceIds != null && deviceIds.Count() > 0)
+            {
+                foreach (IDevice device in deviceIds)
+                {
+                    var tempList = new DeviceIds();
+                    tempList.deviceNfcId = device.deviceNfcId;
+                    tempList.deviceDaliId = device.deviceDaliId;
+                    devicesLists.Add(tempList);
+                }
+            }
+            return new StatusCodeDeviceIds { status = status, message = message, description = description, deviceIds = devicesLists };
+        }
+    }
+}
