@@ -1,0 +1,8 @@
+namespace WorkflowAPI.ResponseHandler.Utilities
+{
+    public enum Status
+    {
+        Active,
+        SecondaryServerError
+    }
+}

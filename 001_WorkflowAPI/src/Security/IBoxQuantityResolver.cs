@@ -1,0 +1,9 @@
+using FeaturesConfiguration;
+
+namespace WorkflowAPI.Security
+{
+    public interface IBoxQuantityResolver
+    {
+        bool TryResolve(DevicePayloadToDCSWithToken dcf, out int boxQuantity);
+    }
+}
