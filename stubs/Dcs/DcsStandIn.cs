@@ -146,10 +146,11 @@ namespace DcsStandIn
             var properties = (configuration["properties"] as JArray ?? new JArray()).Concat((configuration["directConfiguration"] as JObject)?["properties"] as JArray ?? new JArray());
             var written = (JObject)(device["written"] ?? (device["written"] = new JObject()));
             var lacking = new JArray();
+            string[] banks = Banks(device, "memoryBanks");
             foreach (JObject property in properties)
             {
                 string id = (string)property["memoryBankId"];
-                if (Banks(device, "memoryBanks").Contains(id))
+                if (banks.Contains(id))
                 {
                     written[id] = property;
                     ((JArray)device["corruptMemoryBanks"])?.Where(c => (string)c == id).ToList().ForEach(c => c.Remove());

@@ -63,6 +63,12 @@ namespace WorkflowAPI.Tests
             return JObject.Parse(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sample-configuration.json")));
         }
 
+        // Stores the configuration through the service, as a client does before a write.
+        protected void SaveConfiguration(JObject configuration)
+        {
+            Client.PostAsync("device/v1/features/configuration", Json(configuration)).Wait();
+        }
+
         protected static StringContent Json(JToken body)
         {
             return new StringContent(body.ToString(), Encoding.UTF8, "application/json");

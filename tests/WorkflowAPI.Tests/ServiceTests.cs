@@ -108,7 +108,7 @@ namespace WorkflowAPI.Tests
         [Fact]
         public void Features_configuration_is_deleted_once()
         {
-            Client.PostAsync("device/v1/features/configuration", Json(SampleConfiguration())).Wait();
+            SaveConfiguration(SampleConfiguration());
 
             Assert.Equal(HttpStatusCode.NoContent, Client.DeleteAsync("device/v1/features/configuration").Result.StatusCode);
             Assert.Equal(HttpStatusCode.NotModified, Client.DeleteAsync("device/v1/features/configuration").Result.StatusCode);
@@ -117,7 +117,7 @@ namespace WorkflowAPI.Tests
         [Fact]
         public void Configuration_is_written_to_each_device_with_the_PWM_pulse_width()
         {
-            Client.PostAsync("device/v1/features/configuration", Json(SampleConfiguration())).Wait();
+            SaveConfiguration(SampleConfiguration());
             using (StartDcs())
             {
                 HttpResponseMessage response = Client.PutAsync("device/v1/NFC-READER-1/features", NoBody()).Result;
@@ -138,7 +138,7 @@ namespace WorkflowAPI.Tests
         [Fact]
         public void Configuration_is_written_to_several_peripherals_with_verify_on_DALI()
         {
-            Client.PostAsync("device/v1/features/configuration", Json(SampleConfiguration())).Wait();
+            SaveConfiguration(SampleConfiguration());
             using (StartDcs())
             {
                 HttpResponseMessage response = Client.PutAsync("device/v1/NFC-READER-2,DALI-BUS-1/features?verify=true", NoBody()).Result;
@@ -154,7 +154,7 @@ namespace WorkflowAPI.Tests
         [Fact]
         public void Writing_a_bank_the_device_lacks_answers_206()
         {
-            Client.PostAsync("device/v1/features/configuration", Json(SampleConfiguration())).Wait();
+            SaveConfiguration(SampleConfiguration());
             var direct = JObject.Parse("{'directConfiguration':{'properties':[{'memoryBankId':'99-0'}]}}");
             using (StartDcs())
             {
@@ -173,17 +173,17 @@ namespace WorkflowAPI.Tests
                 Assert.Equal(HttpStatusCode.NotModified, Client.PutAsync("device/v1/NFC-READER-1/features", NoBody()).Result.StatusCode);
                 Assert.Equal("400.1", (string)Read(Client.PutAsync("device/v1/features", NoBody()).Result)["status"]);
 
-                Client.PostAsync("device/v1/features/configuration", Json(SampleConfiguration())).Wait();
+                SaveConfiguration(SampleConfiguration());
                 Assert.Equal(HttpStatusCode.NotFound, Client.PutAsync("device/v1/UNKNOWN/features", NoBody()).Result.StatusCode);
 
                 JObject otherDevice = SampleConfiguration();
                 otherDevice["device12nc"] = "929000000002";
-                Client.PostAsync("device/v1/features/configuration", Json(otherDevice)).Wait();
+                SaveConfiguration(otherDevice);
                 Assert.Equal(HttpStatusCode.Forbidden, Client.PutAsync("device/v1/DALI-BUS-1/features", NoBody()).Result.StatusCode);
 
                 JObject uncovered = SampleConfiguration();
                 uncovered["properties"][0].Remove();
-                Client.PostAsync("device/v1/features/configuration", Json(uncovered)).Wait();
+                SaveConfiguration(uncovered);
                 HttpResponseMessage corrupt = Client.PutAsync("device/v1/NFC-READER-2/features", NoBody()).Result;
                 Assert.Equal(HttpStatusCode.Conflict, corrupt.StatusCode);
                 Assert.Equal("409.1", (string)Read(corrupt)["status"]);
