@@ -11,7 +11,7 @@ namespace WorkflowAPI
     {
         public override void OnActionExecuted(HttpActionExecutedContext actionExecutedContext)
         {
-            if (actionExecutedContext.Response.Content == null && actionExecutedContext.Response.StatusCode == HttpStatusCode.NotFound)
+            if (actionExecutedContext.Response != null && actionExecutedContext.Response.Content == null && actionExecutedContext.Response.StatusCode == HttpStatusCode.NotFound)
             {
                 var jsonString = new MessageCode().GetStatusCode("400", "Bad request","Request not supported");
                                

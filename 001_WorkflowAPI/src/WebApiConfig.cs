@@ -1,3 +1,4 @@
+using System.Configuration;
 using System.Net.Http.Headers;
 using System.Web.Http;
 using System.Web.Http.Filters;
@@ -16,7 +17,8 @@ namespace WorkflowAPI
             //Assign service for custom printing mechanism
             config.Services.Replace(typeof(ITraceWriter),new WorkflowApiTracer());
             config.Filters.Add(new Filters.LocalRequestOnlyAttribute());
-            EnableCorsAttribute cors = new EnableCorsAttribute("*", "*", "*");
+            // Only the origins in the CorsOrigins setting may call the API from a web page.
+            EnableCorsAttribute cors = new EnableCorsAttribute(ConfigurationManager.AppSettings["CorsOrigins"], "*", "*");
             config.EnableCors(cors);
             // Web API configuration and services
             //Added to Enable API Routing with attribute routing

@@ -78,6 +78,9 @@ namespace WorkflowAPI.Tests
                 var error = new RestResponse(new RestRequest()) { Content = "{\"status\":\"409.1\",\"message\":\"Conflict\",\"description\":\"Device has data corruption\"}" };
                 var refused = Assert.Throws<HttpResponseException>(() => DeviceUpdateHelper.HandleFinalResponse(Request(), error).GetAwaiter().GetResult());
                 Assert.Equal(HttpStatusCode.Conflict, refused.Response.StatusCode);
+                var emptyError = new RestResponse(new RestRequest()) { StatusCode = HttpStatusCode.InternalServerError, Content = "" };
+                refused = Assert.Throws<HttpResponseException>(() => DeviceUpdateHelper.HandleFinalResponse(Request(), emptyError).GetAwaiter().GetResult());
+                Assert.Equal(HttpStatusCode.InternalServerError, refused.Response.StatusCode);
             }
             Assert.Contains("wrote formatted 149-0 on 04A1B2C3D4E502: {\"enabled\":true,\"pulseWidth\":6040}", DcsLog.ToString());
         }
@@ -125,17 +128,17 @@ namespace WorkflowAPI.Tests
         }
 
         [Fact]
-        public void BasicAuthentication_refuses_a_missing_or_wrong_header()
+        public void BasicAuthentication_accepts_the_configured_account_only()
         {
-            foreach (string header in new[] { null, Convert.ToBase64String(Encoding.UTF8.GetBytes("user:wrong")) })
+            foreach (string credentials in new[] { null, "tester:wrong", "tester:secret" })
             {
                 var context = new HttpActionContext { ControllerContext = new HttpControllerContext { Request = Request() } };
-                if (header != null)
-                    context.Request.Headers.Authorization = new AuthenticationHeaderValue("Basic", header);
+                if (credentials != null)
+                    context.Request.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(credentials)));
 
                 new BasicAuthentication().OnAuthorization(context);
 
-                Assert.Equal(HttpStatusCode.Unauthorized, context.Response.StatusCode);
+                Assert.Equal(credentials == "tester:secret" ? (HttpStatusCode?)null : HttpStatusCode.Unauthorized, context.Response?.StatusCode);
             }
         }
 
@@ -164,6 +167,10 @@ namespace WorkflowAPI.Tests
 
             Assert.True(new JsonModelBinder().BindModel(context, binding));
             Assert.Equal("LED driver 40W", ((DevicePayloadToDCSWithToken)binding.Model).deviceName);
+
+            // A type name outside the models is not bound.
+            request.Content = new StringContent("{\"formattedProperties\":[{\"parameters\":{\"x\":{\"$type\":\"System.Text.StringBuilder, mscorlib\"}}}]}");
+            Assert.False(new JsonModelBinder().BindModel(context, new ModelBindingContext { ModelMetadata = binding.ModelMetadata }));
 
             request.Content = new StringContent("not json");
             Assert.False(new JsonModelBinder().BindModel(context, new ModelBindingContext { ModelMetadata = binding.ModelMetadata }));

@@ -1,8 +1,10 @@
 using System;
 using System.Configuration;
 using System.IO;
+using System.Net;
 using System.Net.Http;
 using System.Text;
+using System.Threading.Tasks;
 using DcsStandIn;
 using FeaturesConfiguration;
 using Newtonsoft.Json.Linq;
@@ -24,9 +26,13 @@ namespace WorkflowAPI.Tests
         public ServiceFixture()
         {
             var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-            config.AppSettings.Settings.Remove("DCSURL");
-            config.AppSettings.Settings.Add("DCSURL", DcsUrl);
+            foreach (var setting in new[] { Tuple.Create("DCSURL", DcsUrl), Tuple.Create("CorsOrigins", "http://localhost"), Tuple.Create("UserName", "tester"), Tuple.Create("Password", "secret") })
+            {
+                config.AppSettings.Settings.Remove(setting.Item1);
+                config.AppSettings.Settings.Add(setting.Item1, setting.Item2);
+            }
             config.Save();
+            ConfigurationManager.RefreshSection("appSettings");
             _service.Start();
         }
 
@@ -56,6 +62,59 @@ namespace WorkflowAPI.Tests
         protected DcsServer StartDcs(string dataFile = "dcs-data.json")
         {
             return new DcsServer(ServiceFixture.DcsUrl, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, dataFile), DcsLog);
+        }
+
+        // A DCS that answers the one call "METHOD path" with the given fault and hands all others
+        // to a DCS stand-in, for the failures that the stand-in does not make.
+        protected sealed class FaultyDcs : IDisposable
+        {
+            private const string StandInUrl = "http://localhost:2126/";
+            private readonly HttpListener _listener = new HttpListener();
+            private readonly HttpClient _standIn = new HttpClient { BaseAddress = new Uri(StandInUrl) };
+            private readonly DcsServer _dcs;
+
+            public FaultyDcs(string call, HttpStatusCode status, string body, TextWriter log)
+            {
+                _dcs = new DcsServer(StandInUrl, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "dcs-data.json"), log);
+                _listener.Prefixes.Add(ServiceFixture.DcsUrl);
+                _listener.Start();
+                Task.Run(async () =>
+                {
+                    while (true)
+                    {
+                        HttpListenerContext context;
+                        try
+                        {
+                            context = await _listener.GetContextAsync();
+                        }
+                        catch (Exception)
+                        {
+                            return;
+                        }
+                        HttpListenerRequest request = context.Request;
+                        byte[] reply = Encoding.UTF8.GetBytes(body);
+                        context.Response.StatusCode = (int)status;
+                        if (request.HttpMethod + " " + request.Url.AbsolutePath != call)
+                        {
+                            var forward = new HttpRequestMessage(new HttpMethod(request.HttpMethod), request.Url.PathAndQuery.TrimStart('/'));
+                            if (request.HasEntityBody)
+                                forward.Content = new ByteArrayContent(Encoding.UTF8.GetBytes(new StreamReader(request.InputStream).ReadToEnd()));
+                            HttpResponseMessage answer = await _standIn.SendAsync(forward);
+                            reply = await answer.Content.ReadAsByteArrayAsync();
+                            context.Response.StatusCode = (int)answer.StatusCode;
+                        }
+                        context.Response.ContentLength64 = reply.Length;
+                        context.Response.OutputStream.Write(reply, 0, reply.Length);
+                        context.Response.Close();
+                    }
+                });
+            }
+
+            public void Dispose()
+            {
+                _listener.Close();
+                _dcs.Dispose();
+            }
         }
 
         protected static JObject SampleConfiguration()

@@ -13,16 +13,18 @@ namespace WorkflowAPI.Tests
         }
 
         [Fact]
-        public void Preflight_request_is_answered_for_any_origin()
+        public void Preflight_request_is_answered_for_a_configured_origin_only()
         {
-            var preflight = new HttpRequestMessage(HttpMethod.Options, "server/v1/status");
-            preflight.Headers.Add("Origin", "http://client.example");
-            preflight.Headers.Add("Access-Control-Request-Method", "GET");
+            foreach (string origin in new[] { "http://localhost", "http://client.example" })
+            {
+                var preflight = new HttpRequestMessage(HttpMethod.Options, "server/v1/status");
+                preflight.Headers.Add("Origin", origin);
+                preflight.Headers.Add("Access-Control-Request-Method", "GET");
 
-            HttpResponseMessage response = Client.SendAsync(preflight).Result;
+                HttpResponseMessage response = Client.SendAsync(preflight).Result;
 
-            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-            Assert.Equal("*", response.Headers.GetValues("Access-Control-Allow-Origin").Single());
+                Assert.Equal(origin == "http://localhost" ? new[] { origin } : null, response.Headers.TryGetValues("Access-Control-Allow-Origin", out var allowed) ? allowed : null);
+            }
         }
 
         [Fact]
@@ -77,6 +79,13 @@ namespace WorkflowAPI.Tests
                 Assert.Equal("04A1B2C3D4E503", (string)ids.Single()["deviceNfcId"]);
                 Assert.Null(ids.Single()["deviceMetadata"]);
             }
+
+            using (new FaultyDcs("GET /peripheral/v1/dali/DALI-BUS-1/devices", HttpStatusCode.BadGateway, "<html>Bad gateway</html>", DcsLog))
+            {
+                HttpResponseMessage response = Client.GetAsync("peripheral/v1/NFC-READER-1,DALI-BUS-1/devices").Result;
+                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+                Assert.Equal(2, Read(response).Count());
+            }
         }
 
         [Fact]
@@ -103,6 +112,9 @@ namespace WorkflowAPI.Tests
             HttpResponseMessage empty = Client.PostAsync("device/v1/features/configuration", NoBody()).Result;
             Assert.Equal(HttpStatusCode.BadRequest, empty.StatusCode);
             Assert.Equal("Request not supported", (string)Read(empty)["description"]);
+            var typeOnly = new StringContent("", System.Text.Encoding.UTF8, "application/json");
+            Assert.Equal(HttpStatusCode.BadRequest, Client.PostAsync("device/v1/features/configuration", typeOnly).Result.StatusCode);
+            Assert.Equal("929000000001", new FeaturesConfiguration.FeaturesConfigurations().GetFeaturesConfiguration().device12nc);
         }
 
         [Fact]
@@ -149,6 +161,14 @@ namespace WorkflowAPI.Tests
             string log = DcsLog.ToString();
             Assert.Contains("wrote 12-0 on 04A1B2C3D4E503", log);
             Assert.Contains("PUT /device/v1/dali/DALI-BUS-1/A0/memorybanks?verify=true", log);
+
+            // A failed peripheral fails the request, although the other one was written.
+            using (new FaultyDcs("PUT /device/v1/dali/DALI-BUS-1/A0/memorybanks", HttpStatusCode.NotFound, "{\"status\":\"404.2\",\"message\":\"Not found\",\"description\":\"Device not found\"}", DcsLog))
+            {
+                HttpResponseMessage failed = Client.PutAsync("device/v1/NFC-READER-2,DALI-BUS-1/features", NoBody()).Result;
+                Assert.Equal(HttpStatusCode.NotFound, failed.StatusCode);
+                Assert.Equal("404.2", (string)Read(failed)["status"]);
+            }
         }
 
         [Fact]
@@ -187,6 +207,10 @@ namespace WorkflowAPI.Tests
                 HttpResponseMessage corrupt = Client.PutAsync("device/v1/NFC-READER-2/features", NoBody()).Result;
                 Assert.Equal(HttpStatusCode.Conflict, corrupt.StatusCode);
                 Assert.Equal("409.1", (string)Read(corrupt)["status"]);
+            }
+            using (new FaultyDcs("PUT /device/v1/dali/DALI-BUS-1/A0/memorybanks", HttpStatusCode.InternalServerError, "", DcsLog))
+            {
+                Assert.Equal(HttpStatusCode.InternalServerError, Client.PutAsync("device/v1/DALI-BUS-1/features", NoBody()).Result.StatusCode);
             }
             Assert.DoesNotContain("wrote", DcsLog.ToString());
         }

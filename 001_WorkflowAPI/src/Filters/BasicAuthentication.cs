@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Net;
 using System.Net.Http;
 using System.Security.Principal;
@@ -49,14 +50,14 @@ namespace WorkflowAPI.Filters
         #region Private Methods
 
         /// <summary>
-        /// Checks the given credentials
+        /// Checks the given credentials against the UserName and Password settings
         /// </summary>
         /// <param name="userName"></param>
         /// <param name="password"></param>
         /// <returns></returns>
         public static bool IsAuthorizedUser(string userName, string password)
         {
-            return userName == "<username>" && password == "<password>";
+            return userName == ConfigurationManager.AppSettings["UserName"] && password == ConfigurationManager.AppSettings["Password"];
         }
 
         /// <summary>

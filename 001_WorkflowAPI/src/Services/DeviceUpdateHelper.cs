@@ -252,10 +252,13 @@ namespace WorkflowAPI.Services
                 failedMemoryBankIds = new List<string>()
             };
 
-            // An empty body is still counted as an outcome. It carries the HTTP status code, such
-            // as "200", and is not checked against the allowed messages, so it never throws.
+            // An empty body from a successful write is still counted as an outcome. It carries the
+            // HTTP status code, such as "200", and is not checked against the allowed messages; from
+            // a failed write it throws a 500.
             if (string.IsNullOrWhiteSpace(apiResponse.Content))
             {
+                if (!apiResponse.IsSuccessful)
+                    throw new HttpResponseException(request.CreateResponse(HttpStatusCode.InternalServerError, new MessageCode().GetStatusCode("500", "Server error", "Error occurred during execution")));
                 outcome.status = ((int)apiResponse.StatusCode).ToString();
                 outcome.message = apiResponse.StatusDescription;
                 _logger.Info($"DCS memorybanks PUT deviceId={outcome.deviceId} httpStatus={apiResponse.StatusCode} empty body");
@@ -383,8 +386,13 @@ namespace WorkflowAPI.Services
 
         public static async Task<string> HandleFinalResponse(HttpRequestMessage request, RestResponse apiResponse)
         {
+            // An empty body from a failed write is a 500, not a success.
             if (string.IsNullOrWhiteSpace(apiResponse.Content))
+            {
+                if (!apiResponse.IsSuccessful)
+                    throw new HttpResponseException(request.CreateResponse(HttpStatusCode.InternalServerError, new MessageCode().GetStatusCode("500", "Server error", "Error occurred during execution")));
                 return string.Empty;
+            }
 
             // Only JSON parse errors become "Invalid JSON format." 400 replies; the
             // HttpResponseException from a rejected message passes through unchanged.

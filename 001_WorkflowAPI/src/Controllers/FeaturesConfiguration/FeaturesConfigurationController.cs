@@ -25,16 +25,13 @@ namespace WorkflowAPI.Controllers.FeaturesConfiguration
         public Task<IHttpActionResult> UploadFeaturesConfiguraiton([FromBody] DevicePayloadToDCSWithToken nfcDeviceAesPropertyForWrite)
         {
             MediaTypeHeaderValue contetType = Request.Content.Headers.ContentType;
-            // Both must be missing to reject here, so a request with a header but no body still
-            // goes on to be saved.
-            if (contetType == null && nfcDeviceAesPropertyForWrite == null)
+            // Either missing rejects here, so a request with a header but no body is not saved.
+            if (contetType == null || nfcDeviceAesPropertyForWrite == null)
             {
                 MessageCode messageCodeRequest = new MessageCode();
                 StatusCode codeStatusRequest = messageCodeRequest.GetStatusCode("400", "Bad request", "Request not supported");
                 throw new HttpResponseException(Request.CreateResponse(HttpStatusCode.BadRequest, codeStatusRequest));
             }
-            // When the body bound but Content-Type is absent, contetType is null here and this
-            // line throws. A media type with no slash also fails on the index.
             string mediaType = contetType.MediaType.Split(new[] { '/' })[1];
             bool checkFeaturesConfigurationMediaType = CheckFeaturesConfigurationMediaType(mediaType);
             if (!checkFeaturesConfigurationMediaType)
@@ -45,7 +42,7 @@ namespace WorkflowAPI.Controllers.FeaturesConfiguration
             }
 
             // Any stored configuration is removed first so that at most one exists after the save.
-            // The delete and create results are ignored, so the reply is 204 even if either fails.
+            // A failed create answers 500 instead of 204.
             bool existingFeaturesConfigurationAvailable = CheckFeaturesConfigurationAvailable();
             if (existingFeaturesConfigurationAvailable)
             {
@@ -53,6 +50,11 @@ namespace WorkflowAPI.Controllers.FeaturesConfiguration
             }
 
             bool featuresConfigurationStatus = new FeaturesConfigurations().CreateFeaturesConfiguration(nfcDeviceAesPropertyForWrite);
+            if (!featuresConfigurationStatus)
+            {
+                StatusCode codeStatusCreate = new MessageCode().GetStatusCode("500", "Server error", "Error occurred during execution");
+                throw new HttpResponseException(Request.CreateResponse(HttpStatusCode.InternalServerError, codeStatusCreate));
+            }
 
             return Task.FromResult<IHttpActionResult>(StatusCode(HttpStatusCode.NoContent));
         }
@@ -62,9 +64,9 @@ namespace WorkflowAPI.Controllers.FeaturesConfiguration
         private bool CheckFeaturesConfigurationMediaType(string contetType)
         {
             bool featuresConfigurationStatus = true;
-            // Only the subtype is compared, and case-sensitively, so "application/json" passes but
-            // "JSON" or "application/merge-patch+json" is refused with 415.
-            if (contetType != "json")
+            // Only the subtype is compared, without case, so "application/json" and
+            // "application/JSON" pass but "application/merge-patch+json" is refused with 415.
+            if (!string.Equals(contetType, "json", StringComparison.OrdinalIgnoreCase))
             {
                 featuresConfigurationStatus = false;
             }
@@ -99,6 +101,11 @@ namespace WorkflowAPI.Controllers.FeaturesConfiguration
                 return StatusCode(HttpStatusCode.NotModified);
             }
             bool status = new FeaturesConfigurations().DeleteFeaturesConfiguration();
+            if (!status)
+            {
+                StatusCode codeStatusDelete = new MessageCode().GetStatusCode("500", "Server error", "Error occurred during execution");
+                return Content(HttpStatusCode.InternalServerError, codeStatusDelete);
+            }
             return StatusCode(HttpStatusCode.NoContent);
         }
 

@@ -125,14 +125,22 @@ namespace WorkflowAPI.Controllers.FeaturesConfiguration
                         RestRequest request = new RestRequest($"peripheral/v1/{peripheralInterface}/{pId}/devices?refresh=true", Method.Get);
                         RestResponse apiResponse = await client.ExecuteGetAsync(request);
 
-                        // A missing body, a non-array body or an empty device list drops this
-                        // peripheral silently. Nothing goes into statuses or errors for it.
+                        // A missing body, a non-JSON or non-array body or an empty device list
+                        // drops this peripheral silently. Nothing goes into statuses or errors for it.
                         if (apiResponse.Content == null)
                         {
                             return;
                         }
 
-                        JToken parsedContent = JToken.Parse(apiResponse.Content);
+                        JToken parsedContent;
+                        try
+                        {
+                            parsedContent = JToken.Parse(apiResponse.Content);
+                        }
+                        catch (JsonReaderException)
+                        {
+                            return;
+                        }
                         if (!(parsedContent is JArray))
                         {
                             return;
@@ -189,8 +197,9 @@ namespace WorkflowAPI.Controllers.FeaturesConfiguration
             // against DCSURL.
             await Task.WhenAll(tasks);
 
-            // If every peripheral threw, re-throw the first error downstream
-            if (errors.Count > 0 && allDevices.Count == 0)
+            // If any peripheral threw, re-throw the first error downstream, so a failed
+            // peripheral is never reported as success
+            if (errors.Count > 0)
                 throw errors.First();
 
             var deviceList2 = allDevices.ToList();
@@ -632,14 +641,18 @@ namespace WorkflowAPI.Controllers.FeaturesConfiguration
         }
 
         /// <summary>
-        /// Turns the write response into a status message. An empty body gives an empty string, a
-        /// message outside AllowedMessages throws, and valid JSON that is not an object is returned
-        /// as compact text.
+        /// Turns the write response into a status message. An empty body gives an empty string, or
+        /// a 500 when the write failed, a message outside AllowedMessages throws, and valid JSON
+        /// that is not an object is returned as compact text.
         /// </summary>
         private async Task<string> HandleFinalResponse(RestResponse apiResponse)
         {
             if (string.IsNullOrWhiteSpace(apiResponse.Content))
+            {
+                if (!apiResponse.IsSuccessful)
+                    throw new HttpResponseException(Request.CreateResponse(HttpStatusCode.InternalServerError, new MessageCode().GetStatusCode("500", "Server error", "Error occurred during execution")));
                 return string.Empty;
+            }
 
             try
             {

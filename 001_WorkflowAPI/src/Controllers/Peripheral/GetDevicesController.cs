@@ -96,9 +96,17 @@ namespace WorkflowAPI.Controllers.Peripheral
 
                     if (response.Content != null)
                     {
-                        // A non-JSON body makes Parse throw, and this faults Task.WhenAll and the
-                        // whole request.
-                        JToken token = JToken.Parse(response.Content);
+                        JToken token;
+                        try
+                        {
+                            token = JToken.Parse(response.Content);
+                        }
+                        catch (JsonReaderException)
+                        {
+                            // A body that is not JSON, such as an error page, drops this
+                            // peripheral like a missing body, and the others are still merged.
+                            return;
+                        }
                         if (token is JArray)
                         {
                             // Response is Array -> Success

@@ -37,11 +37,19 @@ namespace WorkflowAPI.Controllers.Peripheral
                 // This is a per-request timeout of 1000 seconds.
                 peripheralTypesRequest.Timeout = TimeSpan.FromSeconds(1000);
                 RestResponse peripheralTypesResponse = await client.ExecuteGetAsync(peripheralTypesRequest);
-                // Content is null only when nothing came back; an empty string still reaches Parse
-                // and throws.
+                // Content is null only when nothing came back.
                 if (peripheralTypesResponse.Content != null)
                 {
-                    JToken responsePayload = JToken.Parse(peripheralTypesResponse.Content);
+                    JToken responsePayload;
+                    try
+                    {
+                        responsePayload = JToken.Parse(peripheralTypesResponse.Content);
+                    }
+                    catch (JsonReaderException)
+                    {
+                        // An empty or non-JSON body, such as an error page, is a backend error.
+                        responsePayload = new JObject();
+                    }
                     if (responsePayload is JArray)
                     {
                         // If the array holds something other than objects, deserializing throws

@@ -1,4 +1,7 @@
 using Newtonsoft.Json;
+using Newtonsoft.Json.Serialization;
+using System;
+using System.Linq;
 using System.Net.Http;
 using System.Web.Http.Controllers;
 using System.Web.Http.ModelBinding;
@@ -11,8 +14,39 @@ namespace WorkflowAPI.ResponseHandler.Utilities
         {
             // This allows the serializer to pull and set values for inherited classes
             TypeNameHandling = TypeNameHandling.All,
-            NullValueHandling = NullValueHandling.Ignore
+            NullValueHandling = NullValueHandling.Ignore,
+            // A type name in the body may only name a model type, so no other type is created
+            SerializationBinder = new ModelTypesBinder()
         };
+
+        // Resolves the types of this API's models, object, the primitives and string, and the
+        // arrays and System.Collections.Generic collections of these; any other type name fails
+        // the binding.
+        private sealed class ModelTypesBinder : DefaultSerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = base.BindToType(assemblyName, typeName);
+                if (!IsModelType(type))
+                {
+                    throw new JsonSerializationException("Type " + typeName + " is not a model type.");
+                }
+                return type;
+            }
+
+            private static bool IsModelType(Type type)
+            {
+                if (type.IsArray)
+                {
+                    return IsModelType(type.GetElementType());
+                }
+                if (type.IsGenericType && type.Namespace == "System.Collections.Generic")
+                {
+                    return type.GetGenericArguments().All(IsModelType);
+                }
+                return type.Assembly == typeof(JsonModelBinder).Assembly || type == typeof(object) || type == typeof(string) || type.IsPrimitive;
+            }
+        }
 
         // This sets up the model being passed as a variable
         // This method is called instead of the default model mapper
