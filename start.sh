@@ -6,5 +6,5 @@ dotnet build WorkflowAPI.slnx
 mono stubs/Dcs/bin/Debug/net48/DcsStandIn.exe &
 dcs=$!
 trap 'kill $dcs' EXIT
-cd 002_WorkflowAPIHost/bin/Debug/net48
+cd WorkflowAPI.Host/bin/Debug/net48
 mono WorkflowAPI.Host.exe
