@@ -31,12 +31,12 @@ namespace WorkflowAPI.ResponseHandler
             {
                 foreach (IDevice device in deviceList)
                 {
-                    var tempList = new DevicesFeaturesConfig();
-                    tempList.deviceNfcId = device.deviceNfcId;
-                    tempList.deviceDaliId = device.deviceDaliId;
-                    tempList.deviceMetadata = device.deviceMetadata;
-                    tempList.featuresConfiguration = nfcDevicesFeaturesConfig.featuresConfiguration;
-                    devicesLists.Add(tempList);
+                    var deviceDetails = new DevicesFeaturesConfig();
+                    deviceDetails.deviceNfcId = device.deviceNfcId;
+                    deviceDetails.deviceDaliId = device.deviceDaliId;
+                    deviceDetails.deviceMetadata = device.deviceMetadata;
+                    deviceDetails.featuresConfiguration = nfcDevicesFeaturesConfig.featuresConfiguration;
+                    devicesLists.Add(deviceDetails);
                 }
             }
             return new StatusCodeAllDevicesFeaturesConfig { status = status, message = message, description = description, details = devicesLists };
@@ -49,11 +49,11 @@ namespace WorkflowAPI.ResponseHandler
             {
                 foreach (IDevice device in deviceList)
                 {
-                    var tempList = new Devices();
-                    tempList.deviceNfcId = device.deviceNfcId;
-                    tempList.deviceDaliId = device.deviceDaliId;
-                    tempList.deviceMetadata = device.deviceMetadata;
-                    devicesLists.Add(tempList);
+                    var deviceDetails = new Devices();
+                    deviceDetails.deviceNfcId = device.deviceNfcId;
+                    deviceDetails.deviceDaliId = device.deviceDaliId;
+                    deviceDetails.deviceMetadata = device.deviceMetadata;
+                    devicesLists.Add(deviceDetails);
                 }
             }
             return new StatusCodeAllDevices { status = status, message = message, description = description, details = devicesLists };
@@ -66,10 +66,10 @@ namespace WorkflowAPI.ResponseHandler
             {
                 foreach (IDevice device in deviceIds)
                 {
-                    var tempList = new DeviceIds();
-                    tempList.deviceNfcId = device.deviceNfcId;
-                    tempList.deviceDaliId = device.deviceDaliId;
-                    devicesLists.Add(tempList);
+                    var deviceDetails = new DeviceIds();
+                    deviceDetails.deviceNfcId = device.deviceNfcId;
+                    deviceDetails.deviceDaliId = device.deviceDaliId;
+                    devicesLists.Add(deviceDetails);
                 }
             }
             return new StatusCodeDeviceIds { status = status, message = message, description = description, deviceIds = devicesLists };

@@ -167,8 +167,8 @@ namespace WorkflowAPI.Services
                             // The PWM configuration is read from the PUT reply, taken from its
                             // "pwmDevice" wrapper; the second read replaces the first.
                             featureConfig.pwmDeviceConfiguration = JsonConvert.DeserializeObject<PwmDeviceConfiguration>(initialUpdateResponse.Content);
-                            var wrapper2 = JsonConvert.DeserializeObject<PwmResponseWrapper>(initialUpdateResponse.Content);
-                            featureConfig.pwmDeviceConfiguration = wrapper2.pwmDevice;
+                            var updateResponse = JsonConvert.DeserializeObject<PwmResponseWrapper>(initialUpdateResponse.Content);
+                            featureConfig.pwmDeviceConfiguration = updateResponse.pwmDevice;
 
                             // Only a "PWM-ALO" device type, in any case, gets the formatted-bank
                             // read and PWM write.
@@ -218,8 +218,8 @@ namespace WorkflowAPI.Services
                         if (!string.IsNullOrEmpty(featureConfig.pwmDevice.ciphertext))
                         {
                             featureConfig.pwmDeviceConfiguration = JsonConvert.DeserializeObject<PwmDeviceConfiguration>(initialUpdateResponse.Content);
-                            var wrapper2 = JsonConvert.DeserializeObject<PwmResponseWrapper>(initialUpdateResponse.Content);
-                            featureConfig.pwmDeviceConfiguration = wrapper2.pwmDevice;
+                            var updateResponse = JsonConvert.DeserializeObject<PwmResponseWrapper>(initialUpdateResponse.Content);
+                            featureConfig.pwmDeviceConfiguration = updateResponse.pwmDevice;
 
                             if (IsPwmAloDevice(featureConfig))
                             {

@@ -171,7 +171,7 @@ namespace WorkflowAPI.Controllers.FeaturesConfiguration
                             localConfig.directConfiguration = deviceConfig.directConfiguration;
 
                         // NFC-only dirty bit validation
-                        bool proceedToMemoryBanks = isNfc ? await ValidateDirtyBirtsParallel(client, pId, peripheralInterface, deviceList, localConfig) : true;
+                        bool proceedToMemoryBanks = isNfc ? await ValidateDirtyBitsParallel(client, pId, peripheralInterface, deviceList, localConfig) : true;
                         // A peripheral with a corrupt bank outside the configured banks is skipped
                         // entirely, and no write is attempted on it.
                         if (!proceedToMemoryBanks) return;
@@ -202,8 +202,8 @@ namespace WorkflowAPI.Controllers.FeaturesConfiguration
             if (errors.Count > 0)
                 throw errors.First();
 
-            var deviceList2 = allDevices.ToList();
-            if (deviceList2.Count > 0)
+            var writtenDevices = allDevices.ToList();
+            if (writtenDevices.Count > 0)
             {
                 // Status strings are whatever HandleFinalResponse returned. The partial check is
                 // case-sensitive, while OK/Created are matched without case.
@@ -220,12 +220,12 @@ namespace WorkflowAPI.Controllers.FeaturesConfiguration
                     // otherwise only the devices are listed.
                     if (featureConfig.featuresConfiguration != null && featureConfig.featuresConfiguration.Count() > 0)
                     {
-                        StatusCodeAllDevicesFeaturesConfig success = new MessageCode().GetStatusCodeAllDevices("200", "Ok", "Request succeeded", deviceList2, featureConfig);
+                        StatusCodeAllDevicesFeaturesConfig success = new MessageCode().GetStatusCodeAllDevices("200", "Ok", "Request succeeded", writtenDevices, featureConfig);
                         return Ok(success);
                     }
                     else
                     {
-                        StatusCodeAllDevices success = new MessageCode().GetStatusCodeAllDevices("200", "Ok", "Request succeeded", deviceList2);
+                        StatusCodeAllDevices success = new MessageCode().GetStatusCodeAllDevices("200", "Ok", "Request succeeded", writtenDevices);
                         return Ok(success);
                     }
                 }
@@ -233,12 +233,12 @@ namespace WorkflowAPI.Controllers.FeaturesConfiguration
                 {
                     if (featureConfig.featuresConfiguration != null && featureConfig.featuresConfiguration.Count() > 0)
                     {
-                        StatusCodeAllDevicesFeaturesConfig partial = new MessageCode().GetStatusCodeAllDevices("206", "Partial content", "Not all memory bank(s) updated", deviceList2, featureConfig);
+                        StatusCodeAllDevicesFeaturesConfig partial = new MessageCode().GetStatusCodeAllDevices("206", "Partial content", "Not all memory bank(s) updated", writtenDevices, featureConfig);
                         return Ok(partial);
                     }
                     else
                     {
-                        StatusCodeAllDevices partial = new MessageCode().GetStatusCodeAllDevices("206", "Partial content", "Not all memory bank(s) updated", deviceList2);
+                        StatusCodeAllDevices partial = new MessageCode().GetStatusCodeAllDevices("206", "Partial content", "Not all memory bank(s) updated", writtenDevices);
                         return Ok(partial);
                     }
                 }
@@ -250,23 +250,23 @@ namespace WorkflowAPI.Controllers.FeaturesConfiguration
         }
 
         /// <summary>
-        /// Same corruption rule as ValidateDirtyBirts, but on the caller's client. An unparsable
+        /// Same corruption rule as ValidateDirtyBits, but on the caller's client. An unparsable
         /// body yields true here instead of an error.
         /// </summary>
-        private async Task<bool> ValidateDirtyBirtsParallel(RestClient client, string peripheralId, string peripheralInterface, List<Device> deviceList, DevicePayloadToDCSWithToken featureConfig)
+        private async Task<bool> ValidateDirtyBitsParallel(RestClient client, string peripheralId, string peripheralInterface, List<Device> deviceList, DevicePayloadToDCSWithToken featureConfig)
         {
             bool status = true;
             foreach (var device in deviceList)
             {
                 string deviceId = device.GetDeviceId();
                 var corruptRequest = new RestRequest($"device/v1/{peripheralInterface}/{peripheralId}/{deviceId}/memorybanks/corrupt", Method.Get);
-                var dirtyBirtsResponse = await client.ExecuteGetAsync(corruptRequest);
-                if (dirtyBirtsResponse.Content != null)
+                var dirtyBitsResponse = await client.ExecuteGetAsync(corruptRequest);
+                if (dirtyBitsResponse.Content != null)
                 {
-                    var jTokenCorrupt = JToken.Parse(dirtyBirtsResponse.Content);
+                    var jTokenCorrupt = JToken.Parse(dirtyBitsResponse.Content);
                     if (jTokenCorrupt is JObject)
                     {
-                        var deviceMemoryBanks = JsonConvert.DeserializeObject<DeviceMemoryBanks>(dirtyBirtsResponse.Content);
+                        var deviceMemoryBanks = JsonConvert.DeserializeObject<DeviceMemoryBanks>(dirtyBitsResponse.Content);
                         if (deviceMemoryBanks != null && deviceMemoryBanks.memoryBanks != null && deviceMemoryBanks.memoryBanks.Count() > 0)
                         {
                             // Each corrupt bank must be one the configuration will write, in
@@ -371,7 +371,7 @@ namespace WorkflowAPI.Controllers.FeaturesConfiguration
                                     featureConfig.directConfiguration = deviceConfig.directConfiguration;
                                 // The corrupt memory bank check runs for NFC peripherals only.
                                 bool isNfc = peripheralInterface.Equals("nfc", StringComparison.OrdinalIgnoreCase);
-                                bool proceedToMemoryBanks = isNfc ? await ValidateDirtyBirts(peripheralId, peripheralInterface, deviceList, featureConfig) : true;
+                                bool proceedToMemoryBanks = isNfc ? await ValidateDirtyBits(peripheralId, peripheralInterface, deviceList, featureConfig) : true;
                                 if (proceedToMemoryBanks)
                                 {
                                     string status = await UpdateMemoryBanks(peripheralId, peripheralInterface, deviceList, featureConfig, isNfc, verify);
@@ -460,7 +460,7 @@ namespace WorkflowAPI.Controllers.FeaturesConfiguration
         /// cover. A body that deserializes to null is treated as a backend error and rethrown with
         /// its status.
         /// </summary>
-        private async Task<bool> ValidateDirtyBirts(string peripheralId, string peripheralInterface, List<Device> deviceList, DevicePayloadToDCSWithToken featureConfig)
+        private async Task<bool> ValidateDirtyBits(string peripheralId, string peripheralInterface, List<Device> deviceList, DevicePayloadToDCSWithToken featureConfig)
         {
             bool status = true;
             string peripheralUrl = config.AppSettings.Settings["DCSURL"].Value;
@@ -470,13 +470,13 @@ namespace WorkflowAPI.Controllers.FeaturesConfiguration
                 {
                     string deviceId = device.GetDeviceId();
                     RestRequest corruptRequest = new RestRequest($"device/v1/{peripheralInterface}/{peripheralId}/{deviceId}/memorybanks/corrupt", Method.Get);
-                    RestResponse dirtyBirtsResponse = await client.ExecuteGetAsync(corruptRequest);
-                    if (dirtyBirtsResponse.Content != null)
+                    RestResponse dirtyBitsResponse = await client.ExecuteGetAsync(corruptRequest);
+                    if (dirtyBitsResponse.Content != null)
                     {
-                        JToken jTokenCorrupt = JToken.Parse(dirtyBirtsResponse.Content);
+                        JToken jTokenCorrupt = JToken.Parse(dirtyBitsResponse.Content);
                         if (jTokenCorrupt is JObject)
                         {
-                            DeviceMemoryBanks deviceMemoryBanks = JsonConvert.DeserializeObject<DeviceMemoryBanks>(dirtyBirtsResponse.Content);
+                            DeviceMemoryBanks deviceMemoryBanks = JsonConvert.DeserializeObject<DeviceMemoryBanks>(dirtyBitsResponse.Content);
                             // Null or empty memoryBanks leave status true, meaning no corruption
                             // found for that device.
                             if (deviceMemoryBanks != null)
@@ -500,7 +500,7 @@ namespace WorkflowAPI.Controllers.FeaturesConfiguration
                             }
                             else
                             {
-                                ResponseHandler.Utilities.StatusCode response = JsonConvert.DeserializeObject<ResponseHandler.Utilities.StatusCode>(dirtyBirtsResponse.Content);
+                                ResponseHandler.Utilities.StatusCode response = JsonConvert.DeserializeObject<ResponseHandler.Utilities.StatusCode>(dirtyBitsResponse.Content);
                                 ResponseHandler.Utilities.StatusCode error = new MessageCode().GetStatusCode(response.status, response.message, response.description);
                                 throw new HttpResponseException(Request.CreateResponse((HttpStatusCode)Convert.ToInt32(response.status.Split('.')[0]), error));
                             }

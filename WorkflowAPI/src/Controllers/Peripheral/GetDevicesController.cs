@@ -58,9 +58,9 @@ namespace WorkflowAPI.Controllers.Peripheral
             // 404.
             if (peripheralMap.Count == 0)
             {
-                MessageCode messageCodePeripheralCaseSnsitive = new MessageCode();
-                StatusCode statusCodePeripheralCaseSnsitive = messageCodePeripheralCaseSnsitive.GetStatusCode("404", "Not found", "Peripheral not found");
-                return Content(HttpStatusCode.NotFound, statusCodePeripheralCaseSnsitive);
+                MessageCode messageCodePeripheral = new MessageCode();
+                StatusCode statusCodePeripheral = messageCodePeripheral.GetStatusCode("404", "Not found", "Peripheral not found");
+                return Content(HttpStatusCode.NotFound, statusCodePeripheral);
             }
 
             // Prepare Query Params

@@ -102,18 +102,18 @@ namespace WorkflowAPI.Controllers.Server
         private ServerStatus CreateServerStatusList(ServerStatus WorkflowServerStatus, ServerStatus DCSServerStatus)
         {
 
-            ServerStatus SeverStatuList = null;
+            ServerStatus serverStatus = null;
             if (DCSServerStatus != null && DCSServerStatus.serverStatus == Enum.GetName(typeof(Status), Status.SecondaryServerError))
             {
                 DCSServerStatus.serverStatus = "Secondary server error";
-                SeverStatuList = DCSServerStatus;
+                serverStatus = DCSServerStatus;
             }
             else
             {
-                SeverStatuList = WorkflowServerStatus;
+                serverStatus = WorkflowServerStatus;
             }
 
-            return SeverStatuList;
+            return serverStatus;
         }
     }
 }
