@@ -187,8 +187,7 @@ namespace WorkflowAPI.Services
 
                     // Only the last device's result is returned. An earlier device that fails
                     // makes HandleFinalResponse throw, which stops the loop.
-                    string finalResponse = await HandleFinalResponse(request, initialUpdateResponse);
-                    statusCode = finalResponse;
+                    statusCode = await HandleFinalResponse(request, initialUpdateResponse);
                 }
             }
 
@@ -338,8 +337,7 @@ namespace WorkflowAPI.Services
             // whatever the caller passes.
             if (string.Equals(peripheralInterface, "dali", StringComparison.OrdinalIgnoreCase))
                 updateMemoryRequest.AddQueryParameter("verify", verify ? "true" : "false");
-            RestResponse updateMemoryBankresponse = await client.ExecutePutAsync(updateMemoryRequest);
-            return updateMemoryBankresponse;
+            return await client.ExecutePutAsync(updateMemoryRequest);
         }
 
         private static async Task UpdateFormattedMemoryBanks(HttpRequestMessage request, RestClient client, string peripheralId, string peripheralInterface, string deviceId, DevicePayloadToDCSWithToken featureConfig)
@@ -398,7 +396,7 @@ namespace WorkflowAPI.Services
             // HttpResponseException from a rejected message passes through unchanged.
             try
             {
-                JToken parsed = await Task.FromResult(JToken.Parse(apiResponse.Content));
+                JToken parsed = JToken.Parse(apiResponse.Content);
                 if (parsed is JObject obj)
                 {
                     var statusObject = obj.ToObject<StatusCodeMBAll>();

@@ -33,8 +33,7 @@ namespace WorkflowAPI.Controllers.FeaturesConfiguration
                 throw new HttpResponseException(Request.CreateResponse(HttpStatusCode.BadRequest, codeStatusRequest));
             }
             string mediaType = contetType.MediaType.Split(new[] { '/' })[1];
-            bool checkFeaturesConfigurationMediaType = CheckFeaturesConfigurationMediaType(mediaType);
-            if (!checkFeaturesConfigurationMediaType)
+            if (!CheckFeaturesConfigurationMediaType(mediaType))
             {
                 MessageCode messageCode = new MessageCode();
                 StatusCode codeStatus = messageCode.GetStatusCode("415", "Unsupported Media Type", "Configuration not of the correct data format");
@@ -42,11 +41,10 @@ namespace WorkflowAPI.Controllers.FeaturesConfiguration
             }
 
             // Any stored configuration is removed first so that at most one exists after the save.
-            // A failed create answers 500 instead of 204.
-            bool existingFeaturesConfigurationAvailable = CheckFeaturesConfigurationAvailable();
-            if (existingFeaturesConfigurationAvailable)
+            // A failed create answers 500.
+            if (CheckFeaturesConfigurationAvailable())
             {
-                bool updateStatus = new FeaturesConfigurations().DeleteFeaturesConfiguration();
+                new FeaturesConfigurations().DeleteFeaturesConfiguration();
             }
 
             bool featuresConfigurationStatus = new FeaturesConfigurations().CreateFeaturesConfiguration(nfcDeviceAesPropertyForWrite);
@@ -92,12 +90,9 @@ namespace WorkflowAPI.Controllers.FeaturesConfiguration
         {
             DevicePayloadToDCSWithToken losDCSConfig = new FeaturesConfigurations().GetFeaturesConfiguration();
             // A stored object whose four identifying fields are all empty counts as no
-            // configuration. The status body built below is not sent, and the client only sees a
-            // bare 304.
+            // configuration, and the client sees a bare 304.
             if (losDCSConfig == null || (losDCSConfig != null && string.IsNullOrEmpty(losDCSConfig.device12nc) && string.IsNullOrEmpty(losDCSConfig.deviceName) && string.IsNullOrEmpty(losDCSConfig.deviceSwVersion) && string.IsNullOrEmpty(losDCSConfig.iv)))
             {
-                MessageCode messageCode = new MessageCode();
-                StatusCode codeStatus = messageCode.GetStatusCode("304", "Not modified", "No active features configuration available");
                 return StatusCode(HttpStatusCode.NotModified);
             }
             bool status = new FeaturesConfigurations().DeleteFeaturesConfiguration();

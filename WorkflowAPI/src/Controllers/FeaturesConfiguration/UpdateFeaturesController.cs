@@ -104,7 +104,6 @@ namespace WorkflowAPI.Controllers.FeaturesConfiguration
             // version and iv are all empty. That case answers 304 before any device is contacted.
             if (featureConfig == null || (string.IsNullOrEmpty(featureConfig.device12nc) && string.IsNullOrEmpty(featureConfig.deviceName) && string.IsNullOrEmpty(featureConfig.deviceSwVersion) && string.IsNullOrEmpty(featureConfig.iv)))
             {
-                ResponseHandler.Utilities.StatusCode noFeatures = new MessageCode().GetStatusCode("304", "Not modified", "No active features configuration available");
                 return StatusCode(System.Net.HttpStatusCode.NotModified);
             }
 
@@ -337,7 +336,6 @@ namespace WorkflowAPI.Controllers.FeaturesConfiguration
             // software version and iv all empty.
             if (featureConfig == null || featureConfig != null && string.IsNullOrEmpty(featureConfig.device12nc) && string.IsNullOrEmpty(featureConfig.deviceName) && string.IsNullOrEmpty(featureConfig.deviceSwVersion) && string.IsNullOrEmpty(featureConfig.iv))
             {
-                ResponseHandler.Utilities.StatusCode invalidInput = new MessageCode().GetStatusCode("304", "Not modified", "No active features configuration available");
                 return StatusCode(System.Net.HttpStatusCode.NotModified);
             }
 
@@ -585,8 +583,7 @@ namespace WorkflowAPI.Controllers.FeaturesConfiguration
                 request.AddQueryParameter("verify", verify ? "true" : "false");
             }
 
-            var initialUpdateResponse = await client.ExecutePutAsync(request);
-            return initialUpdateResponse;
+            return await client.ExecutePutAsync(request);
         }
 
         /// <summary>

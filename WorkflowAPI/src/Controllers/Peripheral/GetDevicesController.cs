@@ -160,10 +160,9 @@ namespace WorkflowAPI.Controllers.Peripheral
                 // the bag has no order.
                 StatusCode codeStatus = msgCode.GetStatusCode(firstError.status, firstError.message, firstError.description);
 
-                int statusCode;
                 // The HTTP code is the part of the status before the first dot. For example,
                 // "404.1" gives 404. A non-numeric status falls back to 404.
-                statusCode = int.TryParse(firstError.status.Split('.')[0], out int res) ? res : 404;
+                int statusCode = int.TryParse(firstError.status.Split('.')[0], out int res) ? res : 404;
                 return Content((HttpStatusCode)statusCode, codeStatus);
             }
 

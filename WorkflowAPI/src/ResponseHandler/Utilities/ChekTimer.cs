@@ -8,7 +8,7 @@ namespace WorkflowAPI.ResponseHandler.Utilities
     {
         private static  ChekTimer instance = null;
         public System.Timers.Timer aTimer;
-        private static String restartbatchpath = AppDomain.CurrentDomain.BaseDirectory.ToString();
+        private static String restartbatchpath = AppDomain.CurrentDomain.BaseDirectory;
         public bool exitFlag { get; set; }
 
         public bool IsrestartRequired { get; set; }
