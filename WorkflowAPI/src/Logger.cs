@@ -13,10 +13,10 @@ namespace WorkflowAPI
         {
             if (actionExecutedContext.Response != null && actionExecutedContext.Response.Content == null && actionExecutedContext.Response.StatusCode == HttpStatusCode.NotFound)
             {
-                var jsonString = new MessageCode().GetStatusCode("400", "Bad request","Request not supported");
+                var statusCode = new MessageCode().GetStatusCode("400", "Bad request","Request not supported");
                                
                     throw new System.Web.Http.HttpResponseException(
-                   actionExecutedContext.Request.CreateResponse(HttpStatusCode.BadRequest, jsonString)
+                   actionExecutedContext.Request.CreateResponse(HttpStatusCode.BadRequest, statusCode)
                    );
                
             }
